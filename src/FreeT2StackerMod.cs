@@ -227,7 +227,7 @@ namespace FreeT2Stacker
         /// refers to them by ID.
         /// </summary>
         private static readonly ResearchNodeProto.ID StartUnlockResearchId = new ResearchNodeProto.ID("FreeT2Stacker_StartUnlock");
-        private static readonly DynamicEntityProto.ID PoweredConveyorLoaderId = new DynamicEntityProto.ID("FreeT2Stacker_PoweredConveyorLoader");
+        internal static readonly DynamicEntityProto.ID PoweredConveyorLoaderId = new DynamicEntityProto.ID("FreeT2Stacker_PoweredConveyorLoader");
         private static readonly DynamicEntityProto.ID Mz9900Id = new DynamicEntityProto.ID("FreeT2Stacker_MZ9900");
         private static readonly DynamicEntityProto.ID Mz6000Id = new DynamicEntityProto.ID("FreeT2Stacker_MZ6000");
         private static readonly DynamicEntityProto.ID Mz3000Id = new DynamicEntityProto.ID("FreeT2Stacker_MZ3000");
