@@ -67,6 +67,6 @@ static string Describe(EntityProto proto)
         ExcavatorProto excavator => "mined thickness " + string.Join(" ", excavator.MinedThickness.ToArray().Select(t => t.Value)),
         ElectricityGeneratorFromProductProto generator => "outputs " + string.Join(", ", generator.AllUserVisibleOutputs.ToArray().Select(o => o.Product + " " + o.Quantity)),
         VehicleDepotProto depot => "offers " + string.Join(", ", depot.BuildableEntities.Select(v => v.Id)),
-        _ => "electricity " + ((Electricity?)proto.GetType().GetProperty("ElectricityConsumed")?.GetValue(proto))?.Quantity.ToString() ?? "none",
+        _ => "electricity " + (((Electricity?)proto.GetType().GetProperty("ElectricityConsumed")?.GetValue(proto))?.Quantity.ToString() ?? "none"),
     };
 }
