@@ -20,7 +20,7 @@ namespace Mafi.Core.Mods
         void RegisterData(ProtoRegistrator registrator);
     }
 
-    public abstract class DataOnlyMod : IDisposable
+    public abstract class DataOnlyMod
     {
         protected DataOnlyMod(ModManifest manifest) => JsonConfig = new JsonConfig(Path.Combine(manifest.RootDirPath, "modconfigs.json"));
 

@@ -239,9 +239,9 @@ namespace Mafi.Core.Research
 
         public ResearchNodeProto(ID id, string title) : base(id) => Title = title;
 
-        public bool IsAvailable { get; private set; }
-
-        public void SetAvailability(bool isAvailable) => IsAvailable = isAvailable;
+        public void SetAvailability(bool isAvailable)
+        {
+        }
     }
 
     public sealed class ResearchNodeProtoBuilder
