@@ -92,7 +92,7 @@ namespace FreeT2Stacker
             int treePlanterCapacityMultiplier = GetConfigInt(
                 "tree_planter_capacity_multiplier",
                 DefaultTreePlanterCapacityMultiplier);
-            ApplySpeedWorksOverrides(
+            ApplyVehicleOverrides(
                 registrator,
                 treeHarvesterSpeedMultiplier,
                 truckCapacityMultiplier,
@@ -102,7 +102,7 @@ namespace FreeT2Stacker
             registrator.RegisterData<FreeT2StackerData>();
         }
 
-        private void ApplySpeedWorksOverrides(
+        private void ApplyVehicleOverrides(
             ProtoRegistrator registrator,
             int treeHarvesterSpeedMultiplier,
             int truckCapacityMultiplier,
