@@ -138,8 +138,8 @@ namespace FreeT2Stacker
             Log.Info(
                 "Free T2 Stacker: stock excavator digging and bucket capacities left unchanged; " +
                 "updated " + harvesterCount + " tree harvesters (" + treeHarvesterSpeedMultiplier + "x work speed), " +
-                "" + truckCount + " trucks (" + truckCapacityMultiplier + "x capacity), and " +
-                "" + planterCount + " tree planters (" + treePlanterCapacityMultiplier + "x capacity).");
+                truckCount + " trucks (" + truckCapacityMultiplier + "x capacity), and " +
+                planterCount + " tree planters (" + treePlanterCapacityMultiplier + "x capacity).");
         }
 
         public override void MigrateJsonConfig(VersionSlim savedVersion, Dict<string, object> savedValues)
@@ -239,8 +239,8 @@ namespace FreeT2Stacker
             StackerTowerRailProto stackerTowerRail = registrator.PrototypesDb.GetOrThrow<StackerTowerRailProto>(Mafi.Base.Ids.Transports.StackerTowerRail);
             OreSortingPlantProto oreSortingPlantT1 = registrator.PrototypesDb.GetOrThrow<OreSortingPlantProto>(Mafi.Base.Ids.Buildings.OreSortingPlantT1);
             OreSortingPlantProto oreSortingPlantT2 = registrator.PrototypesDb.GetOrThrow<OreSortingPlantProto>(Mafi.Base.Ids.Buildings.OreSortingPlantT2);
-            Mafi.Base.Prototypes.Machines.PowerGenerators.ElectricityGeneratorFromProductProto smallDieselGenerator =
-                registrator.PrototypesDb.GetOrThrow<Mafi.Base.Prototypes.Machines.PowerGenerators.ElectricityGeneratorFromProductProto>(
+            ElectricityGeneratorFromProductProto smallDieselGenerator =
+                registrator.PrototypesDb.GetOrThrow<ElectricityGeneratorFromProductProto>(
                     Mafi.Base.Ids.Machines.DieselGenerator);
             // Each later vehicle is created from an earlier proto, so this creation order must
             // stay.
