@@ -304,12 +304,7 @@ namespace FreeT2Stacker
         {
             // A truck with no product type counts as a loose hauler. A truck with a product type
             // matches only if it is loose.
-            bool match = true;
-            if (truck.ProductType.HasValue)
-            {
-                match = truck.ProductType.Value.Matches(LooseProductProto.ProductType);
-            }
-            return match;
+            return !truck.ProductType.HasValue || truck.ProductType.Value.Matches(LooseProductProto.ProductType);
         }
 
         /// <summary>
